@@ -4,6 +4,7 @@ namespace BrireTix.Fluvio.Attractors
 	using System;
 	using System.Collections.Generic;
 	using BrireTix.Fluvio.ObjectModel;
+	using BrireTix.FluvioInternal;
 
 	public abstract class FluidAttractor : FluvioBase, IFluidObject
 	{

@@ -32,9 +32,10 @@ namespace BrireTix.Fluvio.Emitters
             // half-axes: with dimensions (2, 1, 1) the sample (0.5, 0.5, 0) becomes (1, 0.5, 0).
             m_RandomVector = Random.insideUnitSphere;
             m_RandomVector = new Vector3(m_RandomVector.x * m_Dimensions.x, m_RandomVector.y * m_Dimensions.y, m_RandomVector.z * m_Dimensions.z);
-            // The stretched sample goes through TransformPoint, which applies the transform's
-            // rotation, scale and position, and worldPosition is then added to it.
-            return worldPosition + cachedTransform.TransformPoint(m_RandomVector);
+            // The stretched sample is offset by the local centre and goes through TransformPoint,
+            // which applies the transform's rotation, scale and position, so it falls inside the
+            // ellipsoid the gizmo draws around worldPosition.
+            return cachedTransform.TransformPoint(m_Position + m_RandomVector);
         }
 
         protected override Vector3 ChangeEmitForce()

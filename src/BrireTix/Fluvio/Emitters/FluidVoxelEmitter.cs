@@ -261,7 +261,7 @@ namespace BrireTix.Fluvio.Emitters
 
         protected override Vector3 ChangeEmitForce()
         {
-            return force * forceMultiplier;
+            return worldForce * forceMultiplier;
         }
 
         /// <summary>Gets or sets the mesh to voxelize.</summary>

@@ -3,7 +3,7 @@
  * once they stop, and an impact sound when an entering contact is fast enough. Three counters,
  * shared by the collision callbacks, drive this: m_CollisionCount follows enters minus exits,
  * m_CollisionEnterCount gates the impact sound, and m_CollisionStayCount rises with each fast stay
- * event and falls with slow ones and with exits. Update reads these counters every frame to fade
+ * event and falls, down to zero, with slow ones and with exits. Update reads these counters every frame to fade
  * the collision source, and it keeps the pitch of both sources in step with Time.timeScale.
  */
 using UnityEngine;
@@ -102,10 +102,9 @@ namespace BrireTix.Fluvio.Plugins
                         }
                     }
                 }
-                else
+                else if (m_CollisionStayCount > 0)
                 {
-                    // This counter is not clamped here and can drop below zero, so a run of slow
-                    // contacts must be outweighed by as many fast ones before the sound resumes.
+                    // Slow contacts lower the counter, but never below zero, as exits do.
                     m_CollisionStayCount--;
                 }
             }

@@ -10,58 +10,12 @@ using BrireTix.FluvioInternal;
 
 namespace BrireTix.Fluvio.Plugins
 {
-	[AddComponentMenu("Fluvio/Plugins/Fluid Destructor")]
-	[FluvioDocumentationName("BrireTix.Fluvio.Plugins.FluidDestructor")]
-	public sealed class FluidDestructor : FluidPlugin
+	public sealed partial class FluidDestructor : FluidPlugin
 	{
-		[SerializeField] private        float           m_DestructionTime = 0.1f;
-		[SerializeField]
-		private         float           m_DestructionTimeJitter;
-		/// <summary>
-		/// The box is in this transform's local space; the gizmo and the containment test both use
-		/// that space.
-		/// </summary>
-		[SerializeField] private        Bounds          m_Bounds = new Bounds(Vector3.zero, Vector3.one);
 		[SerializeField] private        ParticleSystem  m_SplashParticleSystem;
 		[SerializeField] private        int             m_SplashEmissionCount = 1;
 		[SerializeField] private        Vector3         m_SplashEmissionOffset = Vector3.zero;
 		[SerializeField] private        Vector3         m_SplashEmissionEllipsoid = Vector3.zero;
-
-		public float destructionTime
-		{
-			get
-			{
-				return m_DestructionTime;
-			}
-			set
-			{
-				m_DestructionTime = value;
-			}
-		}
-
-		public float destructionTimeJitter
-		{
-			get
-			{
-				return m_DestructionTimeJitter;
-			}
-			set
-			{
-				m_DestructionTimeJitter = value;
-			}
-		}
-
-		public Bounds bounds
-		{
-			get
-			{
-				return m_Bounds;
-			}
-			set
-			{
-				m_Bounds = value;
-			}
-		}
 
 		public ParticleSystem splashParticleSystem
 		{
@@ -111,15 +65,6 @@ namespace BrireTix.Fluvio.Plugins
 			}
 		}
 
-		private void OnDrawGizmosSelected()
-		{
-			// Drawing with the local-to-world matrix puts the wire box exactly where OnPostSolve
-			// tests for particles.
-			Gizmos.matrix = base.transform.localToWorldMatrix;
-			Gizmos.color = Color.red;
-			Gizmos.DrawWireCube(this.m_Bounds.center, this.m_Bounds.size);
-		}
-
 		private void OnPostSolve(FluvioTimeStep timeStep)
 		{
 			for (int i = 0; i < base.fluid.particleCount; i++)
@@ -140,13 +85,13 @@ namespace BrireTix.Fluvio.Plugins
 							for (int j = 0; j < this.m_SplashEmissionCount; j++)
 							{
 								// A random point in the unit sphere is stretched per axis by the
-								// transformed ellipsoid. With the default zero ellipsoid, both the
-								// offset and the velocity become zero, so every splash starts at
-								// one point and at rest.
+								// ellipsoid, turned by the transform as a direction. With the default
+								// zero ellipsoid and offset, every splash starts at the removed
+								// particle and at rest.
 								Vector3 direction = UnityEngine.Random.insideUnitSphere;
-								Vector3 ellipsoid = this.cachedTransform.TransformPoint(this.m_SplashEmissionEllipsoid);
+								Vector3 ellipsoid = this.cachedTransform.TransformDirection(this.m_SplashEmissionEllipsoid);
 								direction.Set(direction.x * ellipsoid.x, direction.y * ellipsoid.y, direction.z * ellipsoid.z);
-								Vector3 emitPosition = particle._position + this.cachedTransform.TransformPoint(this.m_SplashEmissionOffset);
+								Vector3 emitPosition = particle._position + this.cachedTransform.TransformDirection(this.m_SplashEmissionOffset);
 								// Each splash takes the system's start speed, size, lifetime and
 								// colour, with the speed scaled by the length of the random
 								// direction.
@@ -156,22 +101,6 @@ namespace BrireTix.Fluvio.Plugins
 					}
 				}
 			}
-		}
-
-		protected override void Initialize()
-		{
-			base.fluid.OnPostSolve += new SolverDelegate(this.OnPostSolve);
-		}
-
-		protected override void OnDestroy()
-		{
-			if (base.fluid)
-			{
-				// Unsubscribing with a new delegate works because delegates compare equal by
-				// target and method.
-				base.fluid.OnPostSolve -= new SolverDelegate(this.OnPostSolve);
-			}
-			base.OnDestroy();
 		}
 	}
 }

@@ -11,7 +11,7 @@ namespace BrireTix.Fluvio.Plugins
 {
     [AddComponentMenu("Fluvio/Plugins/Fluid Destructor")]
     [FluvioDocumentationName("BrireTix.Fluvio.Plugins.FluidDestructor")]
-    public sealed class FluidDestructor : FluidPlugin
+    public sealed partial class FluidDestructor : FluidPlugin
     {
         [SerializeField]
         private float m_DestructionTimeJitter;
@@ -45,26 +45,6 @@ namespace BrireTix.Fluvio.Plugins
             Gizmos.matrix = transform.localToWorldMatrix;
             Gizmos.color = Color.red;
             Gizmos.DrawWireCube(m_Bounds.center, m_Bounds.size);
-        }
-
-        private void OnPostSolve(FluvioTimeStep timeStep)
-        {
-            for (int i = 0; i < fluid._particles.Count; i++)
-            {
-                FluidParticle particle = fluid._particles[i];
-
-                if (!particle.enabled) continue;
-
-                // The particle position is mapped into local space so it can be compared with
-                // m_Bounds.
-                if (bounds.Contains(cachedTransform.InverseTransformPoint(particle._position)))
-                {
-                    // For example, a time of 0.1 with jitter 0.05 gives a delay between 0.05 and
-                    // 0.15.
-                    float jitter = Random.Range(-destructionTimeJitter, destructionTimeJitter);
-                    fluid.DespawnParticle(particle, destructionTime + jitter);
-                }
-            }
         }
         protected override void Initialize()
         {

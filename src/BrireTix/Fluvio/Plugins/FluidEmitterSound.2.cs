@@ -16,24 +16,9 @@ using BrireTix.FluvioInternal;
 
 namespace BrireTix.Fluvio.Plugins
 {
-	[AddComponentMenu("Fluvio/Plugins/Fluid Emitter Sound")]
-	[FluvioDocumentationName("BrireTix.Fluvio.Plugins.FluidEmitterSound")]
-	public sealed class FluidEmitterSound : FluidPlugin
+	public sealed partial class FluidEmitterSound : FluidPlugin
 	{
-		[SerializeField] private AudioClip                     m_EmissionClip;
-		[SerializeField] private float                         m_Volume = 1f;
-		[SerializeField] private float                         m_Pitch = 1f;
-		[SerializeField] private float                         m_AudioRangeMin = 1f;
-		[SerializeField] private float                         m_AudioRangeMax = 500f;
-		[SerializeField] private int                           m_AudioPriority = 128;
-		[SerializeField] private float                         m_FadeTime = 2f;
-		[SerializeField] private bool                          m_Loop = true;
-		[SerializeField] private bool                          m_ScalePitchWithTime = true;
 		[SerializeField] private bool                          m_OnlyPlayIfFluidIsPlaying = true;
-		/// <summary>
-		/// Maps each emitter to its audio source; only OnAllocation adds entries.
-		/// </summary>
-		private                  Dictionary<FluidEmitter, AudioSource>	m_EmissionSources = new Dictionary<FluidEmitter, AudioSource>();
 		/// <summary>
 		/// Records whether this component paused each source, so resuming restarts only those
 		/// sources and not ones that had stopped by themselves.
@@ -44,159 +29,6 @@ namespace BrireTix.Fluvio.Plugins
 		/// Set while the fluid is stopped, so the resume pass runs once when the fluid plays again.
 		/// </summary>
 		private bool  	m_Paused;
-		/// <summary>
-		/// Seconds since fading began; reset to zero whenever an emitter is emitting.
-		/// </summary>
-		private float	m_FadeTimer;
-		/// <summary>
-		/// Set once playback has started so the clip is not restarted every frame; a single flag is
-		/// shared by all emitters.
-		/// </summary>
-		private bool	m_Played;
-
-		/// <summary>
-		/// Gets or sets the emission clip.
-		/// </summary>
-		/// <value>The emission clip.</value>
-		public AudioClip emissionClip
-		{
-			get
-			{
-				return m_EmissionClip;
-			}
-			set
-			{
-				m_EmissionClip = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the volume.
-		/// </summary>
-		/// <value>The volume.</value>
-		public float volume
-		{
-			get
-			{
-				return m_Volume;
-			}
-			set
-			{
-				m_Volume = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the pitch.
-		/// </summary>
-		/// <value>The pitch.</value>
-		public float pitch
-		{
-			get
-			{
-				return m_Pitch;
-			}
-			set
-			{
-				m_Pitch = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the minimum range the sound can be heard at.
-		/// </summary>
-		/// <value>The minimum range the sound can be heard at.</value>
-		public float audioRangeMin
-		{
-			get
-			{
-				return m_AudioRangeMin;
-			}
-			set
-			{
-				m_AudioRangeMin = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the maximum range the sound can be heard at.
-		/// </summary>
-		/// <value>The maximum range the sound can be heard at.</value>
-		public float audioRangeMax
-		{
-			get
-			{
-				return m_AudioRangeMax;
-			}
-			set
-			{
-				m_AudioRangeMax = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the audio priority.
-		/// </summary>
-		/// <value>The audio priority.</value>
-		public int audioPriority
-		{
-			get
-			{
-				return m_AudioPriority;
-			}
-			set
-			{
-				m_AudioPriority = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets the time it takes to fade out the emission sound after emission has stopped.
-		/// </summary>
-		/// <value>The time it takes to fade out the emission sound after emission has stopped.</value>
-		public float fadeTime
-		{
-			get
-			{
-				return m_FadeTime;
-			}
-			set
-			{
-				m_FadeTime = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets a value indicating whether this <see cref="BrireTix.Fluvio.Plugins.FluidEmitterSound"/> should loop the emission sound.
-		/// </summary>
-		/// <value><c>true</c> if loop; otherwise, <c>false</c>.</value>
-		public bool loop
-		{
-			get
-			{
-				return m_Loop;
-			}
-			set
-			{
-				m_Loop = value;
-			}
-		}
-
-		/// <summary>
-		/// Gets or sets a value indicating whether the pitch of the emission sound is scaled with <see cref="Time.timeScale"/>.
-		/// </summary>
-		/// <value><c>true</c> if scale pitch with time; otherwise, <c>false</c>.</value>
-		public bool scalePitchWithTime
-		{
-			get
-			{
-				return m_ScalePitchWithTime;
-			}
-			set
-			{
-				m_ScalePitchWithTime = value;
-			}
-		}
 
 		/// <summary>
 		/// Gets or sets a value indicating whether this <see cref="BrireTix.Fluvio.Plugins.FluidEmitterSound"/> only plays the emission sound while the Fluid is simulating.
@@ -319,22 +151,6 @@ namespace BrireTix.Fluvio.Plugins
 			}
 		}
 
-		private void OnFluidEmission(FluidEmitter emitter, int count)
-		{
-			// For one-shot clips, each emission event allows another PlayOneShot in the next
-			// Update; looping clips ignore it.
-			if (!this.m_Loop)
-			{
-				this.m_Played = false;
-			}
-		}
-
-		private void OnResetObject(IResettable obj)
-		{
-			// After a reset, playback can start again on the next emission.
-			this.m_Played = false;
-		}
-
 		/// <summary>
 		/// Runs when the fluid reallocates. It walks every emitter and makes sure each one has a
 		/// live, configured source.
@@ -417,23 +233,6 @@ namespace BrireTix.Fluvio.Plugins
 					enumerator.Dispose();
 				}
 			}
-		}
-
-		protected override void Initialize()
-		{
-			base.fluid.OnAllocation += new AllocationDelegate(this.OnAllocation);
-			base.fluid.OnResetObject += new ResetDelegate(this.OnResetObject);
-			base.fluid.OnFluidEmission += new FluidEmissionCallback(this.OnFluidEmission);
-		}
-
-		protected override void OnDestroy()
-		{
-			// Delegate equality by target and method lets these new delegates remove the earlier
-			// subscriptions.
-			base.fluid.OnAllocation -= new AllocationDelegate(this.OnAllocation);
-			base.fluid.OnResetObject -= new ResetDelegate(this.OnResetObject);
-			base.fluid.OnFluidEmission -= new FluidEmissionCallback(this.OnFluidEmission);
-			base.OnDestroy();
 		}
 	}
 }

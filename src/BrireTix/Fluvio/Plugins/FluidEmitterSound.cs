@@ -11,7 +11,7 @@ namespace BrireTix.Fluvio.Plugins
 	/// </summary>
 	[AddComponentMenu("Fluvio/Plugins/Fluid Emitter Sound")]
 	[FluvioDocumentationName("BrireTix.Fluvio.Plugins.FluidEmitterSound")]
-	public sealed class FluidEmitterSound : FluidPlugin
+	public sealed partial class FluidEmitterSound : FluidPlugin
 	{
 		#region Public
 		/// <summary>
@@ -135,60 +135,6 @@ namespace BrireTix.Fluvio.Plugins
 		
 		#region Private
 		
-		void Update()
-		{
-			if(m_EmissionClip && m_EmissionSources.Count > 0)
-			{
-				foreach(KeyValuePair<FluidEmitter, AudioSource> kvp in m_EmissionSources)
-				{
-					if(kvp.Key.isEmitting)
-					{
-						if(!m_Played)
-						{
-							if(m_Loop)
-							{
-								kvp.Value.loop = true;
-								kvp.Value.Play();
-							}
-							else
-							{
-								kvp.Value.PlayOneShot(m_EmissionClip);
-							}
-							
-							m_Played = true;
-						}
-						
-						kvp.Value.loop = m_Loop;
-						m_FadeTimer = 0;
-						kvp.Value.volume = m_Volume;
-						if(m_ScalePitchWithTime)
-							kvp.Value.pitch = m_Pitch*Time.timeScale;
-						else
-							kvp.Value.pitch = m_Pitch;
-					}
-					else
-					{
-						if(kvp.Value.isPlaying)
-						{
-							m_FadeTimer += Time.deltaTime;	
-							kvp.Value.volume = Mathf.Lerp(m_Volume, 0, m_FadeTimer/m_FadeTime);
-							
-							if(m_FadeTimer >= m_FadeTime)
-							{
-								kvp.Value.volume = 0;
-								kvp.Value.Stop();
-								m_Played = false;
-							}
-						}
-						else
-						{
-							m_Played = false;
-						}
-					}
-				}
-			}
-		}
-		
 		void OnFluidEmission(FluidEmitter emitter, int count)
 		{
 			if(!m_Loop)
@@ -200,58 +146,6 @@ namespace BrireTix.Fluvio.Plugins
 		void OnResetObject(IResettable obj)
 		{
 			m_Played = false;
-		}
-		
-		void OnAllocation(int oldCount, int newCount)
-		{
-			foreach(FluidEmitter em in fluid.emitters)
-			{
-				bool insert = true;
-				
-				if(m_EmissionSources.ContainsKey(em))
-				{
-					if(m_EmissionSources[em])
-					{
-						m_EmissionSources[em].clip = m_EmissionClip;
-						m_EmissionSources[em].volume = m_Volume;
-						if(m_ScalePitchWithTime)
-							m_EmissionSources[em].pitch = m_Pitch*Time.timeScale;
-						else
-							m_EmissionSources[em].pitch = m_Pitch;
-						m_EmissionSources[em].minDistance = Mathf.Max(1, m_AudioRangeMin);
-						m_EmissionSources[em].maxDistance = m_AudioRangeMax;
-						m_EmissionSources[em].playOnAwake = false;
-						m_EmissionSources[em].priority = m_AudioPriority;
-						insert = false;
-					}
-					else
-					{
-						m_EmissionSources.Remove(em);
-					}
-				}
-				
-				if(insert)
-				{
-					GameObject go = new GameObject();
-					go.name = "Emitter Audio";
-					go.transform.parent = em.transform;
-					go.transform.position = em.emissionCenter;
-					
-					AudioSource source = go.AddComponent<AudioSource>();
-					
-					m_EmissionSources.Add(em, source);
-					source.clip = m_EmissionClip;
-					source.volume = m_Volume;
-					if(m_ScalePitchWithTime)
-							source.pitch = m_Pitch*Time.timeScale;
-						else
-							source.pitch = m_Pitch;
-					source.minDistance = Mathf.Max(1, m_AudioRangeMin);
-					source.maxDistance = m_AudioRangeMax;
-					source.playOnAwake = false;
-					source.priority = m_AudioPriority;
-				}
-			}
 		}
 		
 		protected override void Initialize()

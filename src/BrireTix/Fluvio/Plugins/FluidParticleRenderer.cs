@@ -9,6 +9,7 @@
  */
 using System;
 using UnityEngine;
+using BrireTix.Fluvio.ObjectModel;
 using BrireTix.FluvioInternal;
 
 namespace BrireTix.Fluvio.Plugins

@@ -245,7 +245,8 @@ namespace BrireTix.Fluvio.Solvers
 				// Without a broadphase, check every other particle directly.
 				else
 				{
-					for ( int i = 0, j = 0; ( j < m_Fluid._particles.Count ) && ( i < m_Fluid.maxInteractions ); ++j )
+					int i = 0;
+					for ( int j = 0; ( j < m_Fluid._particles.Count ) && ( i < m_Fluid.maxInteractions ); ++j )
 					{
 						if ( j == vertex )
 						{
@@ -257,6 +258,12 @@ namespace BrireTix.Fluvio.Solvers
 						{
 							m_QueryParticle._neighbors[ i++ ] = j;
 						}
+					}
+
+					// Set the rest of the buffer to be 'null', so no entry of an earlier search stays.
+					for ( ; i < m_QueryParticle._neighbors.Length; ++i )
+					{
+						m_QueryParticle._neighbors[ i ] = -1;
 					}
 				}
 
