@@ -100,7 +100,7 @@ namespace BrireTix.Fluvio.Attractors
 			for (int index = 0; index < m_Fluid._particles.Count; ++index) {
 				p = m_Fluid._particles [index];
 
-				if (_particleCount > m_MaxParticles)
+				if (_particleCount >= m_MaxParticles)
 					break;
 
 				if (!p.enabled)
@@ -114,15 +114,10 @@ namespace BrireTix.Fluvio.Attractors
 				if (distanceSqr > maxDistanceSqr)
 					continue;
 
-				// Disable timing for this attractor because we'll enable it for all attractors afterwards
+				// Disable timing while held; it is restored at the start of the next update
 				if (m_PauseParticleLife) {
-					for (int lastParticleIndex = 0; lastParticleIndex < _lastParticles.Count; ++lastParticleIndex) {
-						if (p._proxyID != _lastParticles [lastParticleIndex]._proxyID) {
-							p._timed = false;
-							m_Fluid._particles [index] = p;
-							break;
-						}
-					}
+					p._timed = false;
+					m_Fluid._particles [index] = p;
 				}
 
 				// Particle is attracted, track to index
