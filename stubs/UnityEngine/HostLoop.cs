@@ -16,14 +16,14 @@ namespace UnityEngine
 			Input.s_Down.UnionWith(s_Pending);
 			s_Pending.Clear();
 
-			foreach (MonoBehaviour b in Behaviours())
+			foreach (MonoBehaviour b in All<MonoBehaviour>())
 				EnsureStarted(b);
 			Each("FixedUpdate");
 			Physics.Simulate(Time.fixedDeltaTime);
 			Each("Update");
 
 			GL.ClearFrame();
-			foreach (Camera cam in Cameras())
+			foreach (Camera cam in All<Camera>())
 			{
 				if (!cam.isActiveAndEnabled)
 					continue;
@@ -64,23 +64,14 @@ namespace UnityEngine
 			Input.s_Down.Clear();
 		}
 
-		static List<MonoBehaviour> Behaviours()
+		// A snapshot of the scene's components of one type.
+		static List<T> All<T>() where T : Component
 		{
-			List<MonoBehaviour> result = new List<MonoBehaviour>();
+			List<T> result = new List<T>();
 			foreach (GameObject go in GameObject.s_Scene)
 				foreach (Component c in go.m_Components)
-					if (c is MonoBehaviour)
-						result.Add((MonoBehaviour)c);
-			return result;
-		}
-
-		static List<Camera> Cameras()
-		{
-			List<Camera> result = new List<Camera>();
-			foreach (GameObject go in GameObject.s_Scene)
-				foreach (Component c in go.m_Components)
-					if (c is Camera)
-						result.Add((Camera)c);
+					if (c is T)
+						result.Add((T)c);
 			return result;
 		}
 
@@ -95,7 +86,7 @@ namespace UnityEngine
 
 		static void Each(string message)
 		{
-			foreach (MonoBehaviour b in Behaviours())
+			foreach (MonoBehaviour b in All<MonoBehaviour>())
 			{
 				EnsureStarted(b);
 				if (b.isActiveAndEnabled)

@@ -40,7 +40,6 @@ namespace BrireTix.Fluvio.BroadPhase
 		private float m_CellSize;
 		private Vector3[] m_Positions = new Vector3[ 0 ];
 		private bool[] m_Alive = new bool[ 0 ];
-		private bool[] m_Filed = new bool[ 0 ];
 		private Cell[] m_Cells = new Cell[ 0 ];
 		private readonly Dictionary<Cell, List<int>> m_Grid = new Dictionary<Cell, List<int>>();
 		private readonly List<int> m_QueryResult = new List<int>();
@@ -143,7 +142,6 @@ namespace BrireTix.Fluvio.BroadPhase
 
 			Array.Resize( ref m_Positions, count );
 			Array.Resize( ref m_Alive, count );
-			Array.Resize( ref m_Filed, count );
 			Array.Resize( ref m_Cells, count );
 		}
 
@@ -221,7 +219,6 @@ namespace BrireTix.Fluvio.BroadPhase
 		{
 			m_Grid.Clear();
 			Array.Clear( m_Alive, 0, m_Alive.Length );
-			Array.Clear( m_Filed, 0, m_Filed.Length );
 			m_IsDirty = true;
 
 			if ( OnResetObject != null )
@@ -261,23 +258,16 @@ namespace BrireTix.Fluvio.BroadPhase
 			}
 			cell.Add( id );
 			m_Cells[ id ] = key;
-			m_Filed[ id ] = true;
 		}
 
 		private void Unfile( int id )
 		{
-			if ( !m_Filed[ id ] )
-			{
-				return;
-			}
-
 			List<int> cell = m_Grid[ m_Cells[ id ] ];
 			cell.Remove( id );
 			if ( cell.Count == 0 )
 			{
 				m_Grid.Remove( m_Cells[ id ] );
 			}
-			m_Filed[ id ] = false;
 		}
 	}
 }
