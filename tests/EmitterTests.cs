@@ -223,38 +223,35 @@ namespace BrireTix.Fluvio.Tests
 		[Fact]
 		public void VoxelShellKeepsTheSurfaceWhileSolidFillsTheInside()
 		{
+			// At 0.25 the bottom face lies where one cell's cast ends and the next begins, so it
+			// must flip the solid toggle once, not twice.
 			Fluid fluid = Still( 10 );
-			Vector3[] shell = Add<FluidVoxelEmitter>( Vector3.zero, e => { e.fluid = fluid; e.sharedMesh = Cube(); e.voxelSize = 0.1f; } ).GetPointTable();
-			Vector3[] solid = Add<FluidVoxelEmitter>( Vector3.zero, e => { e.fluid = fluid; e.sharedMesh = Cube(); e.voxelSize = 0.1f; e.voxelShell = false; } ).GetPointTable();
+			Vector3[] shell = Add<FluidVoxelEmitter>( Vector3.zero, e => { e.fluid = fluid; e.sharedMesh = Cube(); e.voxelSize = 0.25f; } ).GetPointTable();
+			Vector3[] solid = Add<FluidVoxelEmitter>( Vector3.zero, e => { e.fluid = fluid; e.sharedMesh = Cube(); e.voxelSize = 0.25f; e.voxelShell = false; } ).GetPointTable();
 
 			System.Func<Vector3, float> depth = v => 0.5f - System.Math.Max( System.Math.Abs( v.x ), System.Math.Max( System.Math.Abs( v.y ), System.Math.Abs( v.z ) ) );
 			Assert.NotEmpty( shell );
-			Assert.All( shell, v => Assert.True( System.Math.Abs( depth( v ) ) <= 0.1001f, v.ToString() ) );
-			Assert.All( solid, v => Assert.True( depth( v ) >= -0.1001f, v.ToString() ) );
-			Assert.True( solid.Length > 2 * shell.Length );
-			Assert.Contains( solid, v => depth( v ) >= 0.4f );
+			Assert.All( shell, v => Assert.True( System.Math.Abs( depth( v ) ) <= 0.2501f, v.ToString() ) );
+			Assert.All( solid, v => Assert.True( depth( v ) >= -0.2501f, v.ToString() ) );
+			foreach ( float y in new[] { -0.25f, 0f, 0.25f } )
+			{
+				Assert.Contains( solid, v => System.Math.Abs( v.y - y ) < 1e-4f && depth( v ) >= 0.2499f );
+			}
 		}
 
 		[Fact]
 		public void MeshAndVoxelEmittersWithoutAMeshLogAndEmitAtTheirPosition()
 		{
 			Fluid fluid = Still( 10 );
-			System.IO.TextWriter console = System.Console.Out;
-			System.IO.StringWriter log = new System.IO.StringWriter();
-			System.Console.SetOut( log );
-			try
+			string log = Logged( () =>
 			{
 				Add<FluidMeshEmitter>( new Vector3( 1f, 2f, 3f ), e => { e.fluid = fluid; e.emissionRate = 50f; } );
 				Add<FluidVoxelEmitter>( new Vector3( -1f, 0f, 0f ), e => { e.fluid = fluid; e.emissionRate = 50f; } );
 				HostLoop.RunFrames( 2 );
-			}
-			finally
-			{
-				System.Console.SetOut( console );
-			}
+			} );
 
-			Assert.Contains( "Error: FluidMeshEmitter : No mesh specified", log.ToString() );
-			Assert.Contains( "Error: FluidVoxelEmitter : No mesh specified", log.ToString() );
+			Assert.Contains( "Error: FluidMeshEmitter : No mesh specified", log );
+			Assert.Contains( "Error: FluidVoxelEmitter : No mesh specified", log );
 			List<FluidParticle> particles = Active( fluid );
 			Assert.Contains( particles, p => p.emitter is FluidMeshEmitter );
 			Assert.Contains( particles, p => p.emitter is FluidVoxelEmitter );

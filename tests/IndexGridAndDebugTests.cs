@@ -20,21 +20,49 @@ namespace BrireTix.Fluvio.Tests
 			return fluid;
 		}
 
-		private static List<Vector3> Positions( FluidBroadPhaseType broadPhase )
+		/// <summary>
+		/// Slot positions after 60 frames of particles that live 0.3 s in a small box, with the
+		/// broad phase switched after 30 frames.
+		/// </summary>
+		private static List<Vector3> Positions( FluidBroadPhaseType first, FluidBroadPhaseType then )
 		{
 			HostLoop.ResetScene();
 			UnityEngine.Random.InitState( 3 );
-			Fluid fluid = Filled( 300, broadPhase );
-			HostLoop.RunFrames( 40 );
+			Physics.gravity = Vector3.zero;
+			Fluid fluid = Add<Fluid>( Vector3.zero, f => { f.maxParticles = 100; f.broadPhaseType = first; } );
+			Add<FluidCubeEmitter>( Vector3.zero, e => { e.fluid = fluid; e.emissionRate = 250f; e.particleLife = 0.3f; e.dimensions = Vector3.one * 0.2f; } );
+			string log = Logged( () =>
+			{
+				HostLoop.RunFrames( 30 );
+				fluid.broadPhaseType = then;
+				HostLoop.RunFrames( 30 );
+			} );
+			Assert.DoesNotContain( "Error", log );
 			return fluid._particles.Select( p => p.position ).ToList();
 		}
 
 		[Fact]
-		public void IndexGridGivesTheSamePositionsAsNoBroadPhase()
+		public void IndexGridGivesTheSamePositionsAsNoBroadPhaseWithRemovedParticlesAndASwitch()
 		{
-			List<Vector3> none = Positions( FluidBroadPhaseType.None );
-			List<Vector3> grid = Positions( FluidBroadPhaseType.IndexGrid );
-			Assert.Equal( none, grid );
+			List<Vector3> none = Positions( FluidBroadPhaseType.None, FluidBroadPhaseType.None );
+			foreach ( var run in new[] { ( FluidBroadPhaseType.IndexGrid, FluidBroadPhaseType.IndexGrid ), ( FluidBroadPhaseType.None, FluidBroadPhaseType.IndexGrid ), ( FluidBroadPhaseType.IndexGrid, FluidBroadPhaseType.None ) } )
+			{
+				List<Vector3> other = Positions( run.Item1, run.Item2 );
+				Assert.All( Enumerable.Range( 0, none.Count ), i => Assert.True( ( none[ i ] - other[ i ] ).magnitude < 1e-4f, run + ": " + none[ i ] + " " + other[ i ] ) );
+			}
+		}
+
+		[Fact]
+		public void DestroyingAFluidWithAnIndexGridAndLiveParticlesLogsNoError()
+		{
+			Fluid fluid = Filled( 20, FluidBroadPhaseType.IndexGrid );
+			HostLoop.RunFrames( 2 );
+			Assert.NotEmpty( Active( fluid ) );
+			Assert.DoesNotContain( "Error", Logged( () =>
+			{
+				Object.Destroy( fluid.gameObject );
+				HostLoop.RunFrame();
+			} ) );
 		}
 
 		[Fact]

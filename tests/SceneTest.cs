@@ -38,6 +38,25 @@ namespace BrireTix.Fluvio.Tests
 		}
 
 		/// <summary>
+		/// What the host logs while <paramref name="run"/> runs.
+		/// </summary>
+		protected static string Logged( System.Action run )
+		{
+			System.IO.TextWriter console = System.Console.Out;
+			System.IO.StringWriter log = new System.IO.StringWriter();
+			System.Console.SetOut( log );
+			try
+			{
+				run();
+			}
+			finally
+			{
+				System.Console.SetOut( console );
+			}
+			return log.ToString();
+		}
+
+		/// <summary>
 		/// The enabled particles of the fluid.
 		/// </summary>
 		protected static System.Collections.Generic.List<FluidParticle> Active( Fluid fluid )

@@ -259,8 +259,9 @@ namespace UnityEngine
 			}
 		}
 
-		// Nearest front-face hit within maxDistance along a normalized direction; the front is
-		// the side Cross(v1 - v0, v2 - v0) points to.
+		// Nearest front-face hit for t in [0, maxDistance) along a normalized direction, so a face
+		// where one cast ends and the next begins counts for the one that begins there; the front
+		// is the side Cross(v1 - v0, v2 - v0) points to.
 		internal bool Raycast(Vector3 origin, Vector3 dir, float maxDistance, out float distance)
 		{
 			distance = float.PositiveInfinity;
@@ -290,10 +291,10 @@ namespace UnityEngine
 				if (v < 0f || u + v > 1f)
 					continue;
 				float t = Vector3.Dot(e2, q) * inv;
-				if (t >= 0f && t <= maxDistance && t < distance)
+				if (t >= -1e-5f && t < maxDistance - 1e-5f && t < distance)
 					distance = t;
 			}
-			return distance <= maxDistance;
+			return distance < maxDistance;
 		}
 
 		static bool HitsBox(Bounds b, Vector3 o, Vector3 d, float maxDistance)

@@ -221,12 +221,16 @@ namespace BrireTix.Fluvio
 				_broadPhase = new IndexGrid();
 				_broadPhase.Initialize( this );
 				_broadPhase.SetCapacity( _particles.Count );
-				// Proxy IDs are handed out lowest first, so each proxy gets its particle's index.
+				// Proxy IDs are handed out lowest first, so each proxy gets its particle's index once
+				// every slot is added; the slots that are not enabled are removed after.
 				for ( int i = 0; i < _particles.Count; ++i )
 				{
 					FluidParticle particle = _particles[ i ];
 					_broadPhase.AddProxy( ref particle._position );
-					if ( !particle._enabled )
+				}
+				for ( int i = 0; i < _particles.Count; ++i )
+				{
+					if ( !_particles[ i ]._enabled )
 					{
 						_broadPhase.RemoveProxy( i );
 					}

@@ -229,7 +229,6 @@ namespace BrireTix.Fluvio.BroadPhase
 
 		public void Dispose()
 		{
-			m_Grid.Clear();
 			SetCapacity( 0 );
 			m_Fluid = null;
 		}

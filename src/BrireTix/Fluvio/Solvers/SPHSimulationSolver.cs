@@ -248,7 +248,7 @@ namespace BrireTix.Fluvio.Solvers
 					int i = 0;
 					for ( int j = 0; ( j < m_Fluid._particles.Count ) && ( i < m_Fluid.maxInteractions ); ++j )
 					{
-						if ( j == vertex )
+						if ( ( j == vertex ) || !m_Fluid._particles[ j ]._enabled )
 						{
 							continue;
 						}
