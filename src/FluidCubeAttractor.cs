@@ -18,6 +18,7 @@ public sealed class FluidCubeAttractor : FluidAttractor
 	public override void ResetPointTable ()
 	{
 		base.ResetPointTable ();
+		m_X = m_Y = m_Z = -0.5f;
 
 		for (int index = 0; index < maxParticles; ++index) {
 			if (m_Uniform) {

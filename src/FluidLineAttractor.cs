@@ -18,6 +18,8 @@ public sealed class FluidLineAttractor : FluidAttractor
 	public override void ResetPointTable ()
 	{
 		base.ResetPointTable ();
+		m_Count = 0f;
+		m_Diff = 0;
 	
 		for (int index = 0; index < maxParticles; ++index) {
 			if (m_Uniform) {

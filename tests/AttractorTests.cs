@@ -67,7 +67,7 @@ namespace BrireTix.Fluvio.Tests
 		}
 
 		[Fact]
-		public void AttractorPullsWithItsForceBeforeIntegrationAndStopsWhenDestroyed()
+		public void AttractorPullsWithItsForceBeforeIntegrationAndStopsWhenDetachedOrDestroyed()
 		{
 			Physics.gravity = Vector3.zero;
 			Fluid fluid = Add<Fluid>( Vector3.zero, f => { f.maxParticles = 1; f.maxInteractions = 0; f.damping = 0f; } );
@@ -79,9 +79,29 @@ namespace BrireTix.Fluvio.Tests
 			Vector3 velocity = fluid._particles[ 0 ].velocity;
 			Assert.True( ( velocity - new Vector3( -0.04f, 0.01f, 0f ) ).magnitude < 1e-5f, velocity.ToString() );
 
+			// Detached, it stays detached when enabled again.
+			attractor.fluid = null;
+			attractor.enabled = false;
+			attractor.enabled = true;
+			HostLoop.RunFrame();
+			Assert.Null( attractor.fluid );
+			Assert.True( ( fluid._particles[ 0 ].velocity - velocity ).magnitude < 1e-6f );
+
+			attractor.fluid = fluid;
 			Object.Destroy( attractor );
 			HostLoop.RunFrame();
 			Assert.True( ( fluid._particles[ 0 ].velocity - velocity ).magnitude < 1e-6f );
+		}
+
+		[Fact]
+		public void UniformCubeAttractorRebuildsItsLatticeFromTheStart()
+		{
+			System.Reflection.FieldInfo table = typeof( FluidAttractor ).GetField( "_pointTable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance );
+			FluidCubeAttractor fresh = Add<FluidCubeAttractor>( Vector3.zero, a => { a.spacing = 0.2f; a.uniform = true; } );
+			FluidCubeAttractor changed = Add<FluidCubeAttractor>( Vector3.zero, a => a.uniform = true );
+			changed.spacing = 0.2f;
+
+			Assert.Equal( (Vector3[]) table.GetValue( fresh ), (Vector3[]) table.GetValue( changed ) );
 		}
 
 		[Fact]

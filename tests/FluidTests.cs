@@ -109,6 +109,43 @@ namespace BrireTix.Fluvio.Tests
 		}
 
 		[Fact]
+		public void EmitterDetachedFromItsFluidStaysDetachedWhenEnabledAgain()
+		{
+			FluidEllipsoidEmitter emitter = Emitter( Vector3.zero, 200, 0.1f );
+			emitter.emissionRate = 500f;
+			HostLoop.RunFrame();
+			Fluid fluid = emitter.fluid;
+			emitter.fluid = null;
+			emitter.enabled = false;
+			emitter.enabled = true;
+			HostLoop.RunFrame();
+
+			Assert.Null( emitter.fluid );
+			Assert.Equal( 10, fluid.activeParticleCount );
+		}
+
+		[Fact]
+		public void SpeedsFarAboveTheLimitAreDampedWithoutTurningBack()
+		{
+			Physics.gravity = Vector3.zero;
+			Fluid fluid = Add<Fluid>( Vector3.zero, f => { f.maxParticles = 1; f.maxInteractions = 0; f.damping = 0f; f.velocityLimit = 0.01f; } );
+			Add<FluidCubeEmitter>( Vector3.zero, e => { e.fluid = fluid; e.emissionRate = 50f; e.dimensions = Vector3.zero; e.force = Vector3.right * 10f; } );
+			HostLoop.RunFrame();
+
+			Assert.InRange( fluid._particles[ 0 ].velocity.x, 0f, 0.01f );
+		}
+
+		[Fact]
+		public void ViscosityKernelGradientIsTheSlopeOfTheKernel()
+		{
+			Solvers.ViscosityKernel kernel = new Solvers.ViscosityKernel( 1f );
+			Vector3 at = new Vector3( 0.3f, 0f, 0f ), before = at * 0.999f, after = at * 1.001f;
+			float slope = ( kernel.Calculate( ref after ) - kernel.Calculate( ref before ) ) / ( 0.002f * 0.3f );
+
+			Assert.Equal( slope, kernel.CalculateGradient( ref at ).x, 0.05 );
+		}
+
+		[Fact]
 		public void ResetObjectRemovesEveryParticle()
 		{
 			FluidEllipsoidEmitter emitter = Emitter( Vector3.zero, 100, 0.1f );

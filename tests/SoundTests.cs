@@ -166,6 +166,27 @@ namespace BrireTix.Fluvio.Tests
 		}
 
 		[Fact]
+		public void EmitterSoundsThatFadeTogetherFadeAtTheSameRate()
+		{
+			Fill( new Vector3( 2f, 0f, 0f ), 1000 );
+			FluidEllipsoidEmitter other = Add<FluidEllipsoidEmitter>( new Vector3( -2f, 0f, 0f ), e => { e.fluid = m_Fluid; e.emissionRate = 5000f; } );
+			Add<FluidEmitterSound>( Vector3.zero, s => { s.fluid = m_Fluid; s.loop = false; s.fadeTime = 0.1f; s.emissionClip = AudioClip.Create( "clip", 44100, 1, 44100, false ); } );
+			HostLoop.RunFrame();
+
+			// The first source plays; the second starts once the first emitter stops.
+			m_Emitter.emissionRate = 0f;
+			HostLoop.RunFrame();
+			other.emissionRate = 0f;
+			HostLoop.RunFrame();
+			Assert.All( new[] { m_Emitter, other }, e =>
+			{
+				AudioSource source = Assert.Single( e.GetComponentsInChildren<AudioSource>( true ) );
+				Assert.True( source.isPlaying );
+				Assert.Equal( 0.8f, source.volume, 4 );
+			} );
+		}
+
+		[Fact]
 		public void EmitterSoundPausesAndResumesWithTheFluid()
 		{
 			AudioSource source = EmitterSound( true );

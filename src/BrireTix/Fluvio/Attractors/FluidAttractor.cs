@@ -186,10 +186,10 @@ namespace BrireTix.Fluvio.Attractors
 				if (value != null) {
 					// Add emitter and assign ID
 					_attractorID = value.AddAttractor (this);
-
-					// Assign new value
-					m_Fluid = value;
 				}
+
+				// Assign new value, null when detached
+				m_Fluid = value;
 			}
 		}
 

@@ -136,9 +136,9 @@ namespace BrireTix.Fluvio.Emitters
 				if ( value != null )
 				{
 					_emitterID = value.AddEmitter( this );
-
-					m_Fluid = value;
 				}
+
+				m_Fluid = value;
 			}
 		}
 

@@ -335,7 +335,7 @@ namespace BrireTix.Fluvio.Plugins
 		{
 			if (this.m_DebugText != null)
 			{
-				UnityEngine.Object.DestroyImmediate(this.m_DebugText);
+				UnityEngine.Object.DestroyImmediate(this.m_DebugText.gameObject);
 			}
 			base.OnDestroy();
 		}

@@ -584,7 +584,7 @@ namespace BrireTix.Fluvio.Plugins
 			
 			Vector2 texelOffset = Vector2.Scale(source.GetTexelOffset(), new Vector2(source.width, source.height));
 			
-			if((m_Blend >= 0 && m_DistanceBlurIterations > 0) || (m_Blend < 0 && m_BlurIterations > 0))
+			if((m_Blend >= 0 ? (int)Mathf.Lerp(m_BlurIterations, m_DistanceBlurIterations, m_Blend) : m_BlurIterations) > 0)
 			{
 				DoBlur(m_ParticlesRT, m_ParticlesRT2);
 				Graphics.BlitMultiTap(m_ParticlesRT2, source, _material, texelOffset);

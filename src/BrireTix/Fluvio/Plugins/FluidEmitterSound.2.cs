@@ -88,6 +88,8 @@ namespace BrireTix.Fluvio.Plugins
 			if (this.m_EmissionClip && this.m_EmissionSources.Count > 0)
 			{
 				float targetVolume = this.m_Volume;
+				// One shared fade timer, advanced once per frame for every fading source.
+				this.m_FadeTimer += Time.deltaTime;
 				Dictionary<FluidEmitter, AudioSource>.Enumerator sourceEnumerator = this.m_EmissionSources.GetEnumerator();
 				while (sourceEnumerator.MoveNext())
 				{
@@ -133,7 +135,6 @@ namespace BrireTix.Fluvio.Plugins
 					}
 					else
 					{
-						this.m_FadeTimer += Time.deltaTime;
 						// The fade is linear: with volume 1 and a fade time of 2, the volume is
 						// 0.75 after 0.5 seconds. Mathf.Lerp clamps, so the volume stays at 0 past
 						// the end.

@@ -192,6 +192,7 @@ namespace BrireTix.Fluvio.Plugins {
         protected override void OnDestroy() {
             if(fluid) {
                 fluid.OnAllocation -= OnAllocation;
+                fluid.OnResetObject -= OnResetObject;
             }
 
             base.OnDestroy();

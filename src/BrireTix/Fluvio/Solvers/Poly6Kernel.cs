@@ -79,7 +79,7 @@ namespace BrireTix.Fluvio.Solvers
 			
 			float y = _kernelSizeSq - x;
 			float z = x - ( 0.75f * y );
-			return _factor * 24.0f * y * y * z;
+			return _factor * 24.0f * y * z;
 		}
 	}
 }

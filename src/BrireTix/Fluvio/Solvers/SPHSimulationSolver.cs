@@ -447,9 +447,9 @@ namespace BrireTix.Fluvio.Solvers
 				if ( particle._velocity.sqrMagnitude >
 					m_Fluid.velocityLimit * m_Fluid.velocityLimit )
 				{
-					particle._velocity = Vector3.ClampMagnitude( particle._velocity,
+					particle._velocity = Vector3.ClampMagnitude( particle._velocity, Mathf.Max( 0f,
 						( m_Fluid.velocityLimit + ( m_Fluid.velocityLimit - particle._velocity.magnitude ) *
-						( 1f - Mathf.Clamp01( m_Fluid.velocityDampen ) ) ) );
+						( 1f - Mathf.Clamp01( m_Fluid.velocityDampen ) ) ) ) );
 				}
 
 				particle._position += particle._velocity;

@@ -59,7 +59,7 @@ namespace BrireTix.Fluvio.Solvers
 			float length = Mathf.Sqrt( lengthSq );
 			float temp = length * length * length;
 			float gradient = _factor * ( ( -3.0f * length / ( 2.0f * _kernelSize3 ) ) +
-				( 2.0f / _kernelSizeSq ) + ( _kernelSize / ( 2.0f * temp ) ) );
+				( 2.0f / _kernelSizeSq ) - ( _kernelSize / ( 2.0f * temp ) ) );
 
 			return new Vector3(
 				distance.x * gradient,
