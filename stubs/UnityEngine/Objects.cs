@@ -1,5 +1,6 @@
 // Stand-in for Unity's engine (not Unity's source): Object, GameObject, Component, Behaviour,
-// MonoBehaviour and the hierarchy-aware Transform, with Unity's messages sent by reflection.
+// MonoBehaviour, ScriptableObject and the hierarchy-aware Transform, with Unity's messages sent
+// by reflection.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -302,6 +303,10 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal bool m_Started;
+	}
+
+	public class ScriptableObject : Object
+	{
 	}
 
 	public sealed class Transform : Component

@@ -49,6 +49,10 @@ namespace UnityEngine
 		LinuxPlayer
 	}
 
+	public enum iPhoneGeneration
+	{
+	}
+
 	public static class Application
 	{
 		public static bool isPlaying { get { return true; } }

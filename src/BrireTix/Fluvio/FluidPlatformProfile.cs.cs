@@ -17,7 +17,7 @@ namespace BrireTix.Fluvio {
         private bool m_CheckIphoneGeneration;
 
         [SerializeField]
-        private PhoneGeneration m_iPhoneGeneration;
+        private iPhoneGeneration m_iPhoneGeneration;
 
         [SerializeField]
         private bool m_CheckDpi;
@@ -71,7 +71,7 @@ namespace BrireTix.Fluvio {
             }
         }
 
-        public PhoneGeneration iPhoneGeneration {
+        public iPhoneGeneration iPhoneGeneration {
             get {
                 return m_iPhoneGeneration;
             }
