@@ -23,8 +23,6 @@ public sealed class FluidVoxelAttractor : FluidAttractor
 
 	private void CreatePointTable ()
 	{
-		bool dummyBool = true;
-
 		// Store off old transform data
 		m_OldPosition = cachedTransform.position;
 		m_OldRotation = cachedTransform.rotation;
@@ -48,7 +46,6 @@ public sealed class FluidVoxelAttractor : FluidAttractor
 
 		Vector3 o = sM.bounds.min - cachedTransform.right * m_VoxelSize - cachedTransform.up * m_VoxelSize - cachedTransform.forward * m_VoxelSize;
 		Vector3 ro = o;
-		Vector3 sro = ro;
 		float xvoffset = 0f;
 		int iterations = 0;
 		bool voxelFound = false;
@@ -57,12 +54,10 @@ public sealed class FluidVoxelAttractor : FluidAttractor
 		for (float z = ro.z; z < sM.bounds.max.z + m_VoxelSize; z += m_VoxelSize) {
 			o += cachedTransform.forward * m_VoxelSize;
 			ro = o;
-			sro = ro;
 			voxelFound = false;
 			//Move in X direction
 			for (float x = ro.x; x < sM.bounds.max.x + m_VoxelSize; x += m_VoxelSize) {
 				ro = o + cachedTransform.right * (m_VoxelSize * xvoffset);
-				sro = ro;
 				voxelFound = false;
 				//Move in Y direction
 				for (float y = ro.y; y < sM.bounds.max.y + m_VoxelSize; y += m_VoxelSize) {
@@ -85,12 +80,12 @@ public sealed class FluidVoxelAttractor : FluidAttractor
 					} else {
 						RaycastHit[] hits = Physics.RaycastAll (ro, cachedTransform.up, m_VoxelSize, mask);
 						for (int hitIndex = 0; hitIndex < hits.Length; ++hitIndex) {
-							voxelFound ^= dummyBool;
+							voxelFound = !voxelFound;
 						}
 					
 						hits = Physics.RaycastAll (ro + cachedTransform.up.normalized * m_VoxelSize, -cachedTransform.up, m_VoxelSize, mask);
 						for (int hitIndex = 0; hitIndex < hits.Length; ++hitIndex) {
-							voxelFound ^= dummyBool;
+							voxelFound = !voxelFound;
 						}
 					}
 				

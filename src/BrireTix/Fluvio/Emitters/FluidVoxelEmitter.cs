@@ -45,9 +45,6 @@ namespace BrireTix.Fluvio.Emitters
             // inside the scanned region also count as hits.
             int layerMask = (1 << gameObject.layer);
 
-            // Always true, so each XOR with it flips the toggle.
-            bool cToggle = true;
-
             m_OldPosition = cachedTransform.position;
             m_OldRotation = cachedTransform.rotation;
             m_OldScale = cachedTransform.localScale;
@@ -137,14 +134,14 @@ namespace BrireTix.Fluvio.Emitters
 
                             for (int i = 0; i < hits.Length; i++)
                             {
-                                toggle ^= cToggle;
+                                toggle = !toggle;
                             }
 
                             RaycastHit[] hits2 = Physics.RaycastAll(rayPos + (cachedTransform.up.normalized * m_VoxelSize), -cachedTransform.up, m_VoxelSize, layerMask);
 
                             for (int i = 0; i < hits2.Length; i++)
                             {
-                                toggle ^= cToggle;
+                                toggle = !toggle;
                             }
                         }
 

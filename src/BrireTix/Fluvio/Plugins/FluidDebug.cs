@@ -414,7 +414,6 @@ namespace BrireTix.Fluvio.Plugins
 
 		private void Update()
 		{
-			bool toggle = true;
 			if (!this.fluid)
 			{
 				return;
@@ -430,8 +429,7 @@ namespace BrireTix.Fluvio.Plugins
 			}
 			else if (Input.GetKeyDown(this.m_Key))
 			{
-				// XOR with true flips m_Pressed on each key press.
-				this.m_Pressed = this.m_Pressed ^ toggle;
+				this.m_Pressed = !this.m_Pressed;
 			}
 			if (this.m_DebugText)
 			{
