@@ -184,7 +184,7 @@ namespace BrireTix.Fluvio.Attractors
 
 				// If we're being assigned a new value...
 				if (value != null) {
-					// Add emitter and assign ID
+					// Add attractor and assign ID
 					_attractorID = value.AddAttractor (this);
 				}
 
@@ -212,13 +212,13 @@ namespace BrireTix.Fluvio.Attractors
 			if (particles == null)
 				throw new System.ArgumentNullException ("particles");
 		
-			int num = Mathf.Min (_particleCount, particles.Length);
+			int count = Mathf.Min (_particleCount, particles.Length);
 		
-			for (int index = 0; index < num; ++index) {
+			for (int index = 0; index < count; ++index) {
 				particles [index] = _particles [index];
 			}
 		
-			return num;
+			return count;
 		}
 
 		/// <summary>

@@ -130,16 +130,16 @@ namespace BrireTix.Fluvio.Emitters
                             // Solid mode flips the toggle once for every hit from either cast, so
                             // cells are kept while the number of flips so far in the column is
                             // odd.
-                            RaycastHit[] hits = Physics.RaycastAll(rayPos, cachedTransform.up, m_VoxelSize, layerMask);
+                            RaycastHit[] upHits = Physics.RaycastAll(rayPos, cachedTransform.up, m_VoxelSize, layerMask);
 
-                            for (int i = 0; i < hits.Length; i++)
+                            for (int i = 0; i < upHits.Length; i++)
                             {
                                 toggle = !toggle;
                             }
 
-                            RaycastHit[] hits2 = Physics.RaycastAll(rayPos + (cachedTransform.up.normalized * m_VoxelSize), -cachedTransform.up, m_VoxelSize, layerMask);
+                            RaycastHit[] downHits = Physics.RaycastAll(rayPos + (cachedTransform.up.normalized * m_VoxelSize), -cachedTransform.up, m_VoxelSize, layerMask);
 
-                            for (int i = 0; i < hits2.Length; i++)
+                            for (int i = 0; i < downHits.Length; i++)
                             {
                                 toggle = !toggle;
                             }

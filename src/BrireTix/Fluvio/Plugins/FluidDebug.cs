@@ -314,13 +314,13 @@ namespace BrireTix.Fluvio.Plugins
 			// The text object is created only once; a later Initialize reuses the existing one.
 			if (m_ShowDebugText && !m_DebugText)
 			{
-				GameObject gameObject = new GameObject();
-				gameObject.name = string.Concat("_Fluvio - Debug Information (", base.fluid.gameObject.name, ")");
-				gameObject.hideFlags = HideFlags.HideInHierarchy;
+				GameObject textObject = new GameObject();
+				textObject.name = string.Concat("_Fluvio - Debug Information (", base.fluid.gameObject.name, ")");
+				textObject.hideFlags = HideFlags.HideInHierarchy;
 				// GUIText reads its transform position as viewport coordinates, so the default
 				// (0.02, 0.2) places the text near the lower left of the screen.
-				gameObject.transform.position = m_DebugTextPosition;
-				this.m_DebugText = gameObject.AddComponent<GUIText>();
+				textObject.transform.position = m_DebugTextPosition;
+				this.m_DebugText = textObject.AddComponent<GUIText>();
 				this.m_DebugText.alignment = this.m_DebugTextAlignment;
 				this.m_DebugText.anchor = this.m_DebugTextAnchor;
 				if (this.m_InvertText)

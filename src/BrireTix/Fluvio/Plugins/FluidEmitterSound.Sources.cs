@@ -200,13 +200,13 @@ namespace BrireTix.Fluvio.Plugins
 					{
 						continue;
 					}
-					GameObject gameObject = new GameObject();
-					gameObject.name = "Emitter Audio";
+					GameObject sourceObject = new GameObject();
+					sourceObject.name = "Emitter Audio";
 					// Parenting the object to the emitter and placing it at the emission centre
 					// makes the sound follow the emitter.
-					gameObject.transform.parent = current.transform;
-					gameObject.transform.position = current.emissionCenter;
-					AudioSource audioSource = gameObject.AddComponent<AudioSource>();
+					sourceObject.transform.parent = current.transform;
+					sourceObject.transform.position = current.emissionCenter;
+					AudioSource audioSource = sourceObject.AddComponent<AudioSource>();
 					this.m_EmissionSources.Add(current, audioSource);
 					// Added together with the source so the resume pass always finds its key.
 					this.m_PausedStatus.Add(audioSource, false);

@@ -43,18 +43,18 @@ namespace BrireTix.Fluvio.Plugins
 		{
 			m_TriggerCount = 0;
 
-			FluidParticle curPoint;
+			FluidParticle particle;
 			for ( int i = 0; i < fluid.particleCount; ++i )
 			{
-				curPoint = fluid.GetParticle_INTERNAL( i );
+				particle = fluid.GetParticle_INTERNAL( i );
 
 				// Skip inactive points.
-				if ( !curPoint.enabled )
+				if ( !particle.enabled )
 				{
 					continue;
 				}
 
-				if ( bounds.Contains( cachedTransform.InverseTransformPoint( curPoint._position ) ) )
+				if ( bounds.Contains( cachedTransform.InverseTransformPoint( particle._position ) ) )
 				{
 					++m_TriggerCount;
 				}

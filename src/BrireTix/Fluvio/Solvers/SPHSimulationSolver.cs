@@ -75,11 +75,11 @@ namespace BrireTix.Fluvio.Solvers
 		public void ClearForces()
 		{
 			// Reset force acting on each point.
-			for ( int vertex = 0; vertex < m_Fluid._particles.Count; ++vertex )
+			for ( int index = 0; index < m_Fluid._particles.Count; ++index )
 			{
-				FluidParticle curPoint = m_Fluid._particles[ vertex ];
-				curPoint._force = Vector3.zero;
-				m_Fluid._particles[ vertex ] = curPoint;
+				FluidParticle particle = m_Fluid._particles[ index ];
+				particle._force = Vector3.zero;
+				m_Fluid._particles[ index ] = particle;
 			}
 		}
 
@@ -171,35 +171,35 @@ namespace BrireTix.Fluvio.Solvers
 		/// <param name="timeStep">The time step information.</param>
 		private void PreSolve( ref FluvioTimeStep timeStep )
 		{
-			for ( int vertex = 0; vertex < m_Fluid._particles.Count; ++vertex )
+			for ( int index = 0; index < m_Fluid._particles.Count; ++index )
 			{
-				FluidParticle curPoint = m_Fluid._particles[ vertex ];
+				FluidParticle particle = m_Fluid._particles[ index ];
 
-				if ( !curPoint.enabled )
+				if ( !particle.enabled )
 				{
 					continue;
 				}
 
 				// Get rid of particles that moved too far away from their emitter.
-				if ( ( curPoint._emitter.maxParticleDistance < float.PositiveInfinity ) &&
-					( Vector3.Distance( curPoint._position, curPoint._emitter.transform.position ) * m_Fluid.simulationScale > 
-					curPoint._emitter.maxParticleDistance ) )
+				if ( ( particle._emitter.maxParticleDistance < float.PositiveInfinity ) &&
+					( Vector3.Distance( particle._position, particle._emitter.transform.position ) * m_Fluid.simulationScale > 
+					particle._emitter.maxParticleDistance ) )
 				{
-					m_Fluid.DespawnParticle( curPoint );
+					m_Fluid.DespawnParticle( particle );
 				}
 				else
 				{
-					if ( curPoint._timed )
+					if ( particle._timed )
 					{
-						curPoint._particleLife -= timeStep.dt;
-						if ( curPoint._particleLife <= 0.0f )
+						particle._particleLife -= timeStep.dt;
+						if ( particle._particleLife <= 0.0f )
 						{
-							m_Fluid.DespawnParticle( m_Fluid._particles[ vertex ] );
+							m_Fluid.DespawnParticle( m_Fluid._particles[ index ] );
 							continue;
 						}
 					}
 
-					m_Fluid._particles[ vertex ] = curPoint;
+					m_Fluid._particles[ index ] = particle;
 				}
 			}
 		}
@@ -210,9 +210,9 @@ namespace BrireTix.Fluvio.Solvers
 		/// </summary>
 		private void FindNeighborsInternal()
 		{
-			for ( int vertex = 0; vertex < m_Fluid._particles.Count; ++vertex )
+			for ( int index = 0; index < m_Fluid._particles.Count; ++index )
 			{
-				m_QueryParticle = m_Fluid._particles[ vertex ];
+				m_QueryParticle = m_Fluid._particles[ index ];
 
 				if ( !m_QueryParticle.enabled )
 				{
@@ -248,7 +248,7 @@ namespace BrireTix.Fluvio.Solvers
 					int i = 0;
 					for ( int j = 0; ( j < m_Fluid._particles.Count ) && ( i < m_Fluid.maxInteractions ); ++j )
 					{
-						if ( ( j == vertex ) || !m_Fluid._particles[ j ]._enabled )
+						if ( ( j == index ) || !m_Fluid._particles[ j ]._enabled )
 						{
 							continue;
 						}
@@ -267,7 +267,7 @@ namespace BrireTix.Fluvio.Solvers
 					}
 				}
 
-				m_Fluid._particles[ vertex ] = m_QueryParticle;
+				m_Fluid._particles[ index ] = m_QueryParticle;
 			}
 		}
 
@@ -276,9 +276,9 @@ namespace BrireTix.Fluvio.Solvers
 		/// </summary>
 		private void CalculateDensityAndPressure()
 		{
-			for ( int vertex = 0; vertex < m_Fluid._particles.Count; ++vertex )
+			for ( int index = 0; index < m_Fluid._particles.Count; ++index )
 			{
-				FluidParticle particle = m_Fluid._particles[ vertex ];
+				FluidParticle particle = m_Fluid._particles[ index ];
 
 				if ( !particle.enabled )
 				{
@@ -311,7 +311,7 @@ namespace BrireTix.Fluvio.Solvers
 				// Calculate pressure of particle. If pressure is negative, it is actually attractive.
 				particle._pressure = m_Fluid.gasConstant * ( particle._density - m_Fluid.initialDensity );
 
-				m_Fluid._particles[ vertex ] = particle;
+				m_Fluid._particles[ index ] = particle;
 			}
 		}
 
@@ -322,9 +322,9 @@ namespace BrireTix.Fluvio.Solvers
 		private void CalculateForces( ref FluvioTimeStep timeStep )
 		{
 			int particleCount = m_Fluid._particles.Count;
-			for ( int vertex = 0; vertex < particleCount; ++vertex )
+			for ( int index = 0; index < particleCount; ++index )
 			{
-				FluidParticle particle = m_Fluid._particles[ vertex ];
+				FluidParticle particle = m_Fluid._particles[ index ];
 
 				if ( !particle.enabled )
 				{
@@ -334,7 +334,7 @@ namespace BrireTix.Fluvio.Solvers
 				if ( particle._firstFrame )
 				{
 					particle._firstFrame = false;
-					m_Fluid._particles[ vertex ] = particle;
+					m_Fluid._particles[ index ] = particle;
 				}
 				else
 				{
@@ -350,7 +350,7 @@ namespace BrireTix.Fluvio.Solvers
 						FluidParticle neighbor = m_Fluid._particles[ particle._neighbors[ n ] ];
 
 						// Skip if the current particle was already been iterated.
-						if ( neighbor._proxyID >= vertex )
+						if ( neighbor._proxyID >= index )
 						{
 							continue;
 						}
@@ -373,7 +373,7 @@ namespace BrireTix.Fluvio.Solvers
 						}
 					} // End neighbor iteration
 
-					m_Fluid._particles[ vertex ] = particle;
+					m_Fluid._particles[ index ] = particle;
 				} // End first frame check
 			} // End particle iteration
 		}
@@ -424,9 +424,9 @@ namespace BrireTix.Fluvio.Solvers
 			Vector3 accel, newLin;
 			float dist, offset;
 			int particleCount = m_Fluid._particles.Count;
-			for ( int vertex = 0; vertex < particleCount; ++vertex )
+			for ( int index = 0; index < particleCount; ++index )
 			{
-				FluidParticle particle = m_Fluid._particles[ vertex ];
+				FluidParticle particle = m_Fluid._particles[ index ];
 
 				if ( !particle.enabled )
 				{
@@ -467,7 +467,7 @@ namespace BrireTix.Fluvio.Solvers
 						continue;
 					}
 
-					if ( neighbor._proxyID >= vertex )
+					if ( neighbor._proxyID >= index )
 					{
 						continue;
 					}
@@ -518,7 +518,7 @@ namespace BrireTix.Fluvio.Solvers
 				ApplyPositionAndVelocityConstraints( ref particle );
 
 				particle.SynchronizeProxy();
-				m_Fluid._particles[ vertex ] = particle;
+				m_Fluid._particles[ index ] = particle;
 			}
 		}
 
